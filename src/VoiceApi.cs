@@ -4,6 +4,20 @@ using UnityEngine;
 using UnityEngine.Networking;
 
 /// <summary>
+/// voice_token.php yanıtı: ses sunucusu adresi, oda token'ı ve yayın izni.
+/// </summary>
+public class VoiceTokenResult
+{
+    public bool Ok;
+    public string Error;
+    public string Url;
+    public string Token;
+    public string Room;
+    public string Identity;
+    public bool CanPublish;
+}
+
+/// <summary>
 /// Sesli sohbet token — oturum token ile ses sunucusundan istenir.
 /// </summary>
 public static class VoiceApi

@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Backend;
+using Host;
+using UnityEngine;
+using Xunit;
+
+// The engine stand-in is one process-wide player, so games run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Game.Tests
+{
+    /// <summary>
+    /// The web API stand-in on a free loopback port and the game started through the host's scene
+    /// builder, as the host example starts it, with frames unpaced.
+    /// </summary>
+    public sealed class TestGame : IDisposable
+    {
+        public readonly StringWriter ServerLog = new StringWriter();
+        public readonly BackendServer Server;
+        public readonly HostConsole Host = new HostConsole { Paced = false };
+        public readonly string DataDir = Directory.CreateTempSubdirectory("game-test").FullName;
+
+        public TestGame()
+        {
+            Server = BackendServer.Start(0, null, ServerLog);
+            Start();
+        }
+
+        public void Start()
+        {
+            UnityPlayer.DataPath = DataDir;
+            GameScenes.Register(Server.SeriesUrl);
+            UnityPlayer.Start(typeof(GameManager).Assembly);
+        }
+
+        /// <summary>Ends the game and starts it again with the same saved data.</summary>
+        public void Restart()
+        {
+            UnityPlayer.Shutdown();
+            Start();
+        }
+
+        public string Run(string command) => Host.Run(command);
+
+        public string Show() => Host.Show();
+
+        /// <summary>Runs frames until the condition holds; false after maxSeconds of game time.</summary>
+        public bool Until(Func<bool> condition, float maxSeconds = 30f)
+        {
+            for (int frame = 0; frame < maxSeconds * 60f; frame++)
+            {
+                if (condition()) return true;
+                UnityPlayer.Frame(1f / 60f);
+                // Gives the web API's replies time to arrive while game time runs fast.
+                if (frame % 4 == 0) Thread.Sleep(1);
+            }
+            return condition();
+        }
+
+        /// <summary>Runs frames until `show` holds the text and returns it; fails with the screen otherwise.</summary>
+        public string WaitFor(string text, float maxSeconds = 30f)
+        {
+            if (!Until(() => Show().Contains(text), maxSeconds))
+                Assert.Fail("'" + text + "' never showed; the screen:\n" + Show());
+            return Show();
+        }
+
+        public void Wait(float seconds) => Until(() => false, seconds);
+
+        /// <summary>The last code the web API stand-in printed for this user.</summary>
+        public string Code(string user)
+        {
+            MatchCollection m = Regex.Matches(ServerLog.ToString(), "code for " + user + ": (\\d{6})");
+            return m.Count > 0 ? m[m.Count - 1].Groups[1].Value : "";
+        }
+
+        public void SignIn(string user, string password)
+        {
+            WaitFor("authLoginButton");
+            Run("type authLoginUser " + user);
+            Run("type authLoginPass " + password);
+            Run("click authLoginButton");
+            WaitFor("row 1:");
+        }
+
+        public void Dispose()
+        {
+            foreach (UnityEngine.InputSystem.Key k in Enum.GetValues<UnityEngine.InputSystem.Key>())
+                if (k != UnityEngine.InputSystem.Key.None) UnityEngine.InputSystem.Keyboard.current[k].SetPressed(false);
+            UnityPlayer.Shutdown();
+            Server.Dispose();
+            try { Directory.Delete(DataDir, true); } catch (IOException) { }
+        }
+    }
+}
