@@ -86,8 +86,7 @@ public static class SeriesApi
                 Id = s.id,
                 Name = string.IsNullOrEmpty(s.name) ? s.id : s.name,
                 AllowBroadcast = s.allowBroadcast,
-                AllowPlayerRooms = s.allowPlayerRooms,
-                LiveRegion = ""
+                AllowPlayerRooms = s.allowPlayerRooms
             });
         }
         return list;

@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Net.Http;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Backend;
 using Host;
 using UnityEngine;
@@ -55,7 +58,7 @@ namespace Game.Tests
                 if (condition()) return true;
                 UnityPlayer.Frame(1f / 60f);
                 // Gives the web API's replies time to arrive while game time runs fast.
-                if (frame % 4 == 0) Thread.Sleep(1);
+                Thread.Sleep(1);
             }
             return condition();
         }
@@ -77,13 +80,48 @@ namespace Game.Tests
             return m.Count > 0 ? m[m.Count - 1].Groups[1].Value : "";
         }
 
+        /// <summary>Posts JSON to one of the web API's endpoints, as another game would.</summary>
+        public string Api(string endpoint, string json)
+        {
+            using var http = new HttpClient();
+            var body = new StringContent(json, Encoding.UTF8, "application/json");
+            return http.PostAsync(Server.BaseUrl + "/api/" + endpoint, body).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        /// <summary>Signs in elsewhere and returns that session's token.</summary>
+        public string Token(string user, string password)
+            => Regex.Match(Api("auth.php", "{\"action\":\"login\",\"username\":\"" + user + "\",\"password\":\"" + password + "\"}"), "\"token\":\"(\\w+)\"").Groups[1].Value;
+
+        /// <summary>Announces a room on the live API with the game's own client, as another host does.</summary>
+        public void Ping(string token, string session, string code, bool isPublic, int players, bool started = false)
+        {
+            Task ping = LiveApi.Ping(LiveApi.UrlFromSeriesApi(Server.SeriesUrl), "seker-yagmuru", players, token, "eu",
+                code, false, started, session, isPublic);
+            Assert.True(Until(() => ping.IsCompleted));
+        }
+
+        /// <summary>Registers and verifies an account on the web API; its password is sifre-1234.</summary>
+        public string Register(string user)
+        {
+            Api("auth.php", "{\"action\":\"register\",\"username\":\"" + user + "\",\"email\":\"" + user + "@example.com\",\"password\":\"sifre-1234\"}");
+            Api("auth.php", "{\"action\":\"verify\",\"username\":\"" + user + "\",\"code\":\"" + Code(user) + "\"}");
+            return user;
+        }
+
         public void SignIn(string user, string password)
         {
             WaitFor("authLoginButton");
             Run("type authLoginUser " + user);
             Run("type authLoginPass " + password);
             Run("click authLoginButton");
-            WaitFor("row 1:");
+            WaitForMenu();
+        }
+
+        /// <summary>Waits until the series menu has finished loading its rows.</summary>
+        public string WaitForMenu()
+        {
+            Assert.True(Until(() => Show().Contains("row 1:") && !Show().Contains("Seri yükleniyor")), Show());
+            return Show();
         }
 
         public void Dispose()
