@@ -247,8 +247,7 @@ namespace Host
             sb.Append("scene: ").AppendLine(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
             foreach (Transform t in Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
             {
-                if (t.parent != null || t is RectTransform) continue;
-                Describe(t, 0, sb);
+                if (t.parent == null) Describe(t, 0, sb);
             }
             Room room = Room.Current;
             if (room != null)
@@ -262,7 +261,8 @@ namespace Host
 
         private static void Describe(Transform t, int depth, StringBuilder sb)
         {
-            if (!t.gameObject.activeSelf || t is RectTransform) return;
+            // The UI shows through `show`; here only its sound.
+            if (!t.gameObject.activeSelf || (t is RectTransform && t.GetComponent<AudioSource>() == null)) return;
             Vector3 p = t.position, r = t.eulerAngles;
             sb.Append(new string(' ', depth * 2)).Append(t.name)
                 .Append(string.Format(CultureInfo.InvariantCulture, "  pos ({0:0.00}, {1:0.00}, {2:0.00}) rot ({3:0}, {4:0}, {5:0})", p.x, p.y, p.z, r.x, r.y, r.z));
@@ -290,6 +290,7 @@ namespace Host
                 sb.Append("  player ").Append(pm.Object.InputAuthority.PlayerId).Append(" score ").Append(pm.RawScore)
                     .Append(pm.MovementLocked ? " locked" : "");
             sb.AppendLine();
+            if (t is RectTransform) return;
             for (int i = 0; i < t.childCount; i++) Describe(t.GetChild(i), depth + 1, sb);
         }
     }

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Backend;
 using Host;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 // The engine stand-in is one process-wide player, so games run one at a time.
@@ -123,6 +124,35 @@ namespace Game.Tests
             Assert.True(Until(() => Show().Contains("row 1:") && !Show().Contains("Seri yükleniyor")), Show());
             return Show();
         }
+
+        /// <summary>Signs in, opens a room on the candy series, lets the peers join ready, and starts it.</summary>
+        public void StartSeries(string user, string password, params string[] peers)
+        {
+            SignIn(user, password);
+            Run("row 1 open");
+            WaitFor("[lobbyReadyButtons[0]: Hazır]");
+            foreach (string peer in peers)
+            {
+                string id = Run("peer join").Split(' ')[1];
+                Run("peer name " + id + " " + peer);
+                Run("peer ready " + id);
+            }
+            Run("click lobbyReadyButtons[0]");
+            WaitFor("[startButton]\n");
+            Run("click startButton");
+        }
+
+        /// <summary>The spawned player object of this player id.</summary>
+        public PlayerMinigame Player(int id)
+        {
+            foreach (PlayerMinigame p in Object.FindObjectsByType<PlayerMinigame>(FindObjectsSortMode.None))
+                if (p.IsSpawned && p.Object.InputAuthority.PlayerId == id) return p;
+            return null;
+        }
+
+        /// <summary>Puts a player somewhere, as its own movement would.</summary>
+        public void Teleport(PlayerMinigame player, Vector3 position)
+            => player.GetComponent<Fusion.NetworkCharacterController>().Teleport(position);
 
         public void Dispose()
         {
