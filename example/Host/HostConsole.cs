@@ -209,7 +209,10 @@ namespace Host
                 var button = go.GetComponent<Button>();
                 if (button != null)
                 {
-                    string label = go.GetComponentInChildren<TMP_Text>()?.text;
+                    // A button's own label field (micModeLabel …) wins over its plain caption.
+                    string label = null;
+                    foreach (TMP_Text t2 in go.GetComponentsInChildren<TMP_Text>())
+                        if (label == null || names.ContainsKey(t2.gameObject)) label = t2.text;
                     string n = name ?? go.name;
                     sb.Append(pad).Append('[').Append(n);
                     if (!string.IsNullOrEmpty(label) && label != n) sb.Append(": ").Append(label);
