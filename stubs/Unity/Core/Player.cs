@@ -37,6 +37,8 @@ namespace UnityEngine
         /// </summary>
         public static void Start(params Assembly[] assemblies)
         {
+            // From here on this thread is the game's main thread.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(Engine.Context);
             var early = new List<(RuntimeInitializeLoadType, MethodInfo)>();
             var late = new List<MethodInfo>();
             foreach (Assembly a in assemblies)
