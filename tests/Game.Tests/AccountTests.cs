@@ -1,5 +1,3 @@
-using System.Net.Http;
-using System.Text;
 using Xunit;
 
 namespace Game.Tests
@@ -77,9 +75,7 @@ namespace Game.Tests
             game.Run("type authResetPass yeni-sifre-9");
             game.Run("click authResetButton");
             game.WaitForMenu();
-            game.Run("click userBoxButton");
-            game.Run("click authLogoutButton");
-            game.SignIn("oyuncu", "yeni-sifre-9");
+            game.SwitchUser("oyuncu", "yeni-sifre-9");
         }
 
         [Fact]
@@ -104,11 +100,7 @@ namespace Game.Tests
         {
             using var game = new TestGame();
             game.SignIn("oyuncu", "oyuncu123");
-            using (var http = new HttpClient())
-            {
-                var body = new StringContent("{\"action\":\"login\",\"username\":\"oyuncu\",\"password\":\"oyuncu123\"}", Encoding.UTF8, "application/json");
-                Assert.Contains("\"ok\":true", http.PostAsync(game.Server.BaseUrl + "/api/auth.php", body).Result.Content.ReadAsStringAsync().Result);
-            }
+            Assert.NotEmpty(game.Token("oyuncu", "oyuncu123"));
             string screen = game.WaitFor("authStatusLabel: Bu hesap başka bir yerde açıldı", 45f);
             Assert.Contains("authLoginGroup", screen);
         }

@@ -21,9 +21,7 @@ namespace Game.Tests
             Assert.DoesNotContain("(1/4)", menu);
             Assert.Contains("row 1: Şeker Yağmuru  [open]", menu);
 
-            game.Run("click userBoxButton");
-            game.Run("click authLogoutButton");
-            game.SignIn("yonetici", "yonetici123");
+            game.SwitchUser("yonetici", "yonetici123");
             menu = game.WaitFor("(1/4)", 6f);
             Assert.Contains("Şeker Yağmuru (canlı)", menu);
             Assert.Contains("• yonetici  (2/4)", menu);
@@ -42,19 +40,12 @@ namespace Game.Tests
             Assert.DoesNotContain("seker-yagmuru", game.Api("live.php", "{\"action\":\"list\"}"));
 
             string user = game.Register("yeni_oyuncu");
-            game.Run("click exitToLobbyButton");
-            game.Run("click confirmYesButton");
-            game.WaitForMenu();
-            game.Run("click userBoxButton");
-            game.Run("click authLogoutButton");
-            game.SignIn(user, "sifre-1234");
-            game.Run("row 1 open");
-            lobby = game.WaitFor("lobbySlots[0]");
+            game.LeaveRoom();
+            game.SwitchUser(user, "sifre-1234");
+            lobby = game.OpenRoom();
             Assert.DoesNotContain("lobbyCodeLabel", lobby);
             Assert.Matches("\"session\":\"seker-yagmuru-[A-Z0-9]{4}\"[^}]*\"isPublic\":true[^}]*\"host\":\"yeni_oyuncu\"", game.Api("live.php", "{\"action\":\"list\"}"));
-            game.Run("click exitToLobbyButton");
-            game.Run("click confirmYesButton");
-            game.WaitForMenu();
+            game.LeaveRoom();
             Assert.True(game.Until(() => !game.Api("live.php", "{\"action\":\"list\"}").Contains("seker-yagmuru-"), 5f));
         }
 
@@ -93,15 +84,10 @@ namespace Game.Tests
             Assert.Contains("lobbyNameLabels[0]: Ayse", game.WaitFor("Ayse"));
             Assert.Contains("\"lives\":[{\"id\":\"seker-yagmuru\"", game.Api("live.php", "{\"action\":\"list\"}"));
 
-            game.Run("click exitToLobbyButton");
-            game.Run("click confirmYesButton");
-            game.WaitForMenu();
+            game.LeaveRoom();
             string adminToken = game.Token("yonetici", "yonetici123");
-            game.Run("click userBoxButton");
-            game.Run("click authLogoutButton");
-            game.SignIn("oyuncu", "oyuncu123");
-            game.Run("row 1 open");
-            game.WaitFor("lobbySlots[0]");
+            game.SwitchUser("oyuncu", "oyuncu123");
+            game.OpenRoom();
             var lobbySession = Object.FindFirstObjectByType<LobbySession>();
             Assert.Equal("peer 2 joined", game.Run("peer join 1|sahte-token"));
             Assert.True(lobbySession.HasAdmin);

@@ -184,7 +184,7 @@ namespace Game.Tests
         {
             using var game = new TestGame();
             game.SignIn("oyuncu", "oyuncu123");
-            game.Run("row 1 open");
+            game.OpenRoom();
             game.WaitFor("[lobbyReadyButtons[0]: Hazır]");
             var lobby = Object.FindFirstObjectByType<LobbySession>();
             PlayerRef me = PlayerRef.FromRaw(1), p5 = PlayerRef.FromRaw(5), p6 = PlayerRef.FromRaw(6), p7 = PlayerRef.FromRaw(7);

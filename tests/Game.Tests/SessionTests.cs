@@ -16,7 +16,7 @@ namespace Game.Tests
         {
             using var game = new TestGame();
             game.SignIn("oyuncu", "oyuncu123");
-            game.Run("row 1 open");
+            game.OpenRoom();
             game.WaitFor("[lobbyReadyButtons[0]: Hazır]");
             Assert.True(game.Until(() => game.Run("scene").Contains("mic open")));
             Assert.Matches("voice: room=seker-yagmuru-[A-Z0-9]{4} connected mic open", game.Run("scene"));
@@ -41,9 +41,7 @@ namespace Game.Tests
             game.Run("click confirmYesButton");
             Assert.True(game.Until(() => Room.Current == null, 5f));
 
-            game.Run("click userBoxButton");
-            game.Run("click authLogoutButton");
-            game.SignIn("yonetici", "yonetici123");
+            game.SwitchUser("yonetici", "yonetici123");
             game.Run("row 1 watch");
             game.WaitFor("lobbyInfoLabel: yonetici izliyor");
             Assert.True(game.Until(() => game.Run("scene").Contains("voice: room=seker-yagmuru connected listening")));
@@ -81,7 +79,7 @@ namespace Game.Tests
         {
             using var game = new TestGame();
             game.SignIn("oyuncu", "oyuncu123");
-            game.Run("row 1 open");
+            game.OpenRoom();
             game.WaitFor("[lobbyReadyButtons[0]: Hazır]");
             game.Run("click exitToLobbyButton");
             Assert.Contains("confirmLabel: Lobiye dönmek istediğine emin misin?", game.Show());
@@ -110,14 +108,9 @@ namespace Game.Tests
             Assert.True(Object.FindFirstObjectByType<NetworkRunner>().IsServer);
 
             string user = game.Register("liste_oyuncu");
-            game.Run("click exitToLobbyButton");
-            game.Run("click confirmYesButton");
-            game.WaitForMenu();
-            game.Run("click userBoxButton");
-            game.Run("click authLogoutButton");
-            game.SignIn(user, "sifre-1234");
-            game.Run("row 1 open");
-            game.WaitFor("lobbySlots[0]");
+            game.LeaveRoom();
+            game.SwitchUser(user, "sifre-1234");
+            game.OpenRoom();
             manager = GameManager.Instance;
             manager.OnHostMigration(Object.FindFirstObjectByType<NetworkRunner>(), new HostMigrationToken { GameMode = GameMode.Host });
             game.WaitFor("menuStatusLabel: Oda sahibi çıktı");

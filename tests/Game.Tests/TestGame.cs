@@ -125,11 +125,34 @@ namespace Game.Tests
             return Show();
         }
 
+        /// <summary>Opens a room on the candy series and waits for its lobby.</summary>
+        public string OpenRoom()
+        {
+            Run("row 1 open");
+            return WaitFor("lobbySlots[0]");
+        }
+
+        /// <summary>Leaves the room through the exit button and its confirm dialog.</summary>
+        public void LeaveRoom()
+        {
+            Run("click exitToLobbyButton");
+            Run("click confirmYesButton");
+            WaitForMenu();
+        }
+
+        /// <summary>Signs out from the profile and signs in with another account.</summary>
+        public void SwitchUser(string user, string password)
+        {
+            Run("click userBoxButton");
+            Run("click authLogoutButton");
+            SignIn(user, password);
+        }
+
         /// <summary>Signs in, opens a room on the candy series, lets the peers join ready, and starts it.</summary>
         public void StartSeries(string user, string password, params string[] peers)
         {
             SignIn(user, password);
-            Run("row 1 open");
+            OpenRoom();
             WaitFor("[lobbyReadyButtons[0]: Hazır]");
             foreach (string peer in peers)
             {

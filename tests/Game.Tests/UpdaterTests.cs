@@ -51,7 +51,6 @@ namespace Game.Tests
             }
             File.WriteAllText(Path.Combine(app, "sq.version"), "<package><metadata><version>" + version + "</version></metadata></package>");
             File.Copy(RepoFile("stubs/Velopack/Update.exe"), Path.Combine(dir, "Update.exe"));
-            File.SetUnixFileMode(Path.Combine(dir, "Update.exe"), (UnixFileMode)Convert.ToInt32("755", 8));
             return dir;
         }
 
