@@ -81,7 +81,7 @@ namespace UnityEngine
                 {
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (f.IsInitOnly || (f.Attributes & FieldAttributes.NotSerialized) != 0) continue;
+                        if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute))) continue;
                         if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                         if (!IsSerializable(f.FieldType)) continue;
                         list.Add(f);
@@ -98,7 +98,7 @@ namespace UnityEngine
             if (t.IsArray) return t.GetArrayRank() == 1 && IsSerializable(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return IsSerializable(t.GetGenericArguments()[0]);
             if (typeof(Delegate).IsAssignableFrom(t) || t.IsInterface || t.IsAbstract) return false;
-            return (t.Attributes & TypeAttributes.Serializable) != 0 || (t.IsValueType && t.Namespace != null && t.Namespace.StartsWith("UnityEngine"));
+            return t.IsDefined(typeof(SerializableAttribute), false) || (t.IsValueType && t.Namespace != null && t.Namespace.StartsWith("UnityEngine"));
         }
 
         private static void CopyFields(object src, object dst, Dictionary<Object, Object> map, int depth)
