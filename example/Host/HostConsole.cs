@@ -265,10 +265,11 @@ namespace Host
         private static void Describe(Transform t, int depth, StringBuilder sb)
         {
             // The UI shows through `show`; here only its sound.
-            if (!t.gameObject.activeSelf || (t is RectTransform && t.GetComponent<AudioSource>() == null)) return;
+            AudioSource sound = t.GetComponent<AudioSource>();
+            if (!t.gameObject.activeSelf || (t is RectTransform && (sound == null || (sound.clip == null && sound.LastOneShot == null)))) return;
             Vector3 p = t.position, r = t.eulerAngles;
             sb.Append(new string(' ', depth * 2)).Append(t.name)
-                .Append(string.Format(CultureInfo.InvariantCulture, "  pos ({0:0.00}, {1:0.00}, {2:0.00}) rot ({3:0}, {4:0}, {5:0})", p.x, p.y, p.z, r.x, r.y, r.z));
+                .Append(string.Format(CultureInfo.InvariantCulture, "  pos ({0:0.00}, {1:0.00}, {2:0.00}) rot ({3:0;-0;0}, {4:0;-0;0}, {5:0;-0;0})", p.x, p.y, p.z, r.x, r.y, r.z));
             foreach (AudioSource a in t.GetComponents<AudioSource>())
             {
                 if (a.clip != null || a.LastOneShot != null)
