@@ -96,7 +96,6 @@ namespace Fusion
         public bool ProvideInput { get; set; }
         public bool IsRunning { get; private set; }
         public bool IsServer => _isServer;
-        public bool IsClient => IsRunning && !_isServer;
         public bool IsResume { get; private set; }
         public PlayerRef LocalPlayer { get; private set; }
         public IEnumerable<PlayerRef> ActivePlayers => _players.ToArray();
@@ -111,11 +110,6 @@ namespace Fusion
         {
             foreach (INetworkRunnerCallbacks c in callbacks)
                 if (c != null && !_callbacks.Contains(c)) _callbacks.Add(c);
-        }
-
-        public void RemoveCallbacks(params INetworkRunnerCallbacks[] callbacks)
-        {
-            foreach (INetworkRunnerCallbacks c in callbacks) _callbacks.Remove(c);
         }
 
         public byte[] GetPlayerConnectionToken(PlayerRef player) => _tokens.TryGetValue(player, out byte[] t) ? t : null;

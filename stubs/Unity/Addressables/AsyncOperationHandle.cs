@@ -82,7 +82,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public TObject Result => Op.Result;
         public bool IsDone => !IsValid() || _op.IsDone;
         public float PercentComplete => Op.IsDone ? 1f : 0f;
-        public Exception OperationException => Op.Error;
 
         public bool IsValid() => _op != null && !_op.Released;
 

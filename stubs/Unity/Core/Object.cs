@@ -303,7 +303,5 @@ namespace UnityEngine
         {
             if (routine != null) routine._done = true;
         }
-
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 }

@@ -199,7 +199,6 @@ namespace UnityEngine
 
         public bool isDone => _isDone;
         public float progress => _isDone ? 1f : _progress;
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed;
 
         internal void SetProgress(float p) => _progress = p;

@@ -39,7 +39,6 @@ namespace UnityEngine.SceneManagement
         public int buildIndex => _data != null ? _data.buildIndex : -1;
         public bool isLoaded => _data != null && _data.isLoaded;
         public int handle => _data != null ? _data.handle : 0;
-        public int rootCount => _data != null ? _data.roots.Count : 0;
         public bool IsValid() => _data != null;
 
         public GameObject[] GetRootGameObjects() => _data != null ? _data.roots.ToArray() : new GameObject[0];

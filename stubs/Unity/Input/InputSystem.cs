@@ -124,7 +124,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         private bool _pressed;
         private int _pressFrame = int.MinValue;
-        private int _releaseFrame = int.MinValue;
 
         internal ButtonControl() { }
 
@@ -133,16 +132,12 @@ namespace UnityEngine.InputSystem.Controls
         /// <summary>True only during the frame in which the button went down.</summary>
         public bool wasPressedThisFrame => _pressFrame == Time.frameCount;
 
-        /// <summary>True only during the frame in which the button went up.</summary>
-        public bool wasReleasedThisFrame => _releaseFrame == Time.frameCount;
-
         /// <summary>Host-facing: presses or releases the button; the edge counts for the next frame.</summary>
         public void SetPressed(bool down)
         {
             if (down == _pressed) return;
             _pressed = down;
             if (down) _pressFrame = Time.frameCount + 1;
-            else _releaseFrame = Time.frameCount + 1;
         }
     }
 

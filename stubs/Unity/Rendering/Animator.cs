@@ -47,8 +47,6 @@ namespace UnityEngine
 
         public void ResetTrigger(string name) => _parameters[name] = false;
 
-        public float GetFloat(string name) => _parameters.TryGetValue(name, out object v) && v is float f ? f : 0f;
 
-        public bool GetBool(string name) => _parameters.TryGetValue(name, out object v) && v is bool b && b;
     }
 }

@@ -6,9 +6,7 @@ namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        [SerializeField] private float m_FieldOfView = 60f;
 
-        public float fieldOfView { get => m_FieldOfView; set => m_FieldOfView = value; }
 
         /// <summary>The first enabled Camera on an active GameObject tagged "MainCamera", or null.</summary>
         public static Camera main
