@@ -53,8 +53,13 @@ namespace Game.Tests
         public void J11_JoinByCode_ParsesTheCode_LooksItUp_AndReportsTheMissingSession()
         {
             using var game = new TestGame();
-            game.Ping(game.Token("yonetici", "yonetici123"), "seker-yagmuru-K7M2", "K7M2", false, 1);
+            string admin = game.Token("yonetici", "yonetici123");
+            game.Ping(admin, "seker-yagmuru-K7M2", "K7M2", false, 1);
+            game.Ping(admin, "seker-yagmuru-ABCD", "", true, 1);
             game.SignIn("oyuncu", "oyuncu123");
+            game.WaitFor("row 2:   • yonetici  (1/4)  [join]", 6f);
+            game.Run("row 2 join");
+            game.WaitFor("menuStatusLabel: Oda bulunamadı\n");
             game.Run("type roomCodeInput ?!");
             game.Run("click joinCodeButton");
             Assert.Contains("menuStatusLabel: Kod yaz (ör. K7M2 veya seker-yagmuru-K7M2)", game.Show());
@@ -83,8 +88,12 @@ namespace Game.Tests
             game.Run("peer name 2 Ayse");
             Assert.Contains("lobbyNameLabels[0]: Ayse", game.WaitFor("Ayse"));
             Assert.Contains("\"lives\":[{\"id\":\"seker-yagmuru\"", game.Api("live.php", "{\"action\":\"list\"}"));
-
             game.LeaveRoom();
+            game.Ping(game.Token("oyuncu", "oyuncu123"), "seker-yagmuru-K7M2", "K7M2", false, 1);
+            game.Run("type roomCodeInput K7M2");
+            game.Run("click watchCodeButton");
+            game.WaitFor("menuStatusLabel: Oda bulunamadı\n");
+
             string adminToken = game.Token("yonetici", "yonetici123");
             game.SwitchUser("oyuncu", "oyuncu123");
             game.OpenRoom();

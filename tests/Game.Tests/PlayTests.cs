@@ -106,6 +106,7 @@ namespace Game.Tests
             game.Wait(0.1f);
             Assert.False(me.GetComponent<Fusion.NetworkCharacterController>().Grounded);
             Assert.False((bool)anim.Parameters["Grounded"]);
+            Assert.True((bool)anim.Parameters["Jump"]);
             Assert.True(me.transform.position.y > 1.3f);
             game.Run("press Space");
             Assert.True(me.FlipOn);
