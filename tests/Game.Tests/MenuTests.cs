@@ -30,6 +30,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void J9_UnreachableSeriesApi_TheMenuSaysThereIsNoList()
+        {
+            using var game = new TestGame();
+            game.WaitFor("authLoginButton");
+            game.Run("type authLoginUser oyuncu");
+            game.Run("type authLoginPass oyuncu123");
+            game.Run("click authLoginButton");
+            Assert.True(game.Until(() => game.Show().Contains("updateLabel")));
+            UnityPlayer.Frame();
+            System.Threading.Thread.Sleep(300);
+            // The session check has come back; the series list is asked for next.
+            game.Server.Dispose();
+            string menu = game.WaitFor("menuStatusLabel: Seri listesi yok (API)");
+            Assert.DoesNotContain("row 1", menu);
+        }
+
+        [Fact]
         public void J10_OpenRoom_CodeUserGetsAPrivateRoom_OthersAListedOne()
         {
             using var game = new TestGame();

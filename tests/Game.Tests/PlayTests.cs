@@ -55,6 +55,8 @@ namespace Game.Tests
             Assert.Contains("resultCandyLabels[0]: 0 m · DNF", end);
             Assert.Contains("resultPointsLabels[0]: 10  /  20", end);
             Assert.Contains("resultPointsLabels[1]: 10  /  17", end);
+            Assert.Null(GameObject.Find("park-1(Clone)"));
+            Assert.NotNull(GameObject.Find("parkur-1(Clone)"));
         }
 
         [Fact]
