@@ -109,10 +109,7 @@ namespace Game.Tests
         public void J8_ContentUpdate_RunsAfterSignIn_ThenTheMenuOpens()
         {
             using var game = new TestGame();
-            game.WaitFor("authLoginButton");
-            game.Run("type authLoginUser oyuncu");
-            game.Run("type authLoginPass oyuncu123");
-            game.Run("click authLoginButton");
+            game.Login("oyuncu", "oyuncu123");
             Assert.True(game.Until(() => game.Show().Contains("updateLabel: İçerik")), game.Show());
             game.WaitForMenu();
         }

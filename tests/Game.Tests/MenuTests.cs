@@ -33,10 +33,7 @@ namespace Game.Tests
         public void J9_UnreachableSeriesApi_TheMenuSaysThereIsNoList()
         {
             using var game = new TestGame();
-            game.WaitFor("authLoginButton");
-            game.Run("type authLoginUser oyuncu");
-            game.Run("type authLoginPass oyuncu123");
-            game.Run("click authLoginButton");
+            game.Login("oyuncu", "oyuncu123");
             Assert.True(game.Until(() => game.Show().Contains("updateLabel")));
             UnityPlayer.Frame();
             System.Threading.Thread.Sleep(300);
@@ -128,7 +125,7 @@ namespace Game.Tests
         {
             using var game = new TestGame();
             game.SignIn("oyuncu", "oyuncu123");
-            game.Run("row 1 open");
+            game.OpenRoom();
             game.WaitFor("lobbyReadyButtons[0]: Hazır]");
             Assert.Contains("[startButton] [off]", game.Show());
             game.Run("click lobbyReadyButtons[0]");

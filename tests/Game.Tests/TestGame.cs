@@ -111,11 +111,17 @@ namespace Game.Tests
 
         public void SignIn(string user, string password)
         {
+            Login(user, password);
+            WaitForMenu();
+        }
+
+        /// <summary>Types the account into the sign-in form and clicks sign in.</summary>
+        public void Login(string user, string password)
+        {
             WaitFor("authLoginButton");
             Run("type authLoginUser " + user);
             Run("type authLoginPass " + password);
             Run("click authLoginButton");
-            WaitForMenu();
         }
 
         /// <summary>Waits until the series menu has finished loading its rows.</summary>
