@@ -543,8 +543,9 @@ public static class AppUpdater
     }
 
     /// <summary>
-    /// Sürüm karşılaştırması (major.minor.patch + ön sürüm etiketi; etiketler metin olarak karşılaştırılır).
-    /// Örnek: 1.0.0-alpha.45 &gt; 1.0.0-alpha.44, 1.0.0 &gt; 1.0.0-rc1
+    /// Sürüm karşılaştırması (major.minor.patch + ön sürüm etiketi; etiketin noktalı parçaları sırayla,
+    /// sayı olanlar sayı olarak, diğerleri metin olarak karşılaştırılır).
+    /// Örnek: 1.0.0-alpha.45 &gt; 1.0.0-alpha.44, 1.0.0-alpha.10 &gt; 1.0.0-alpha.9, 1.0.0 &gt; 1.0.0-rc1
     /// </summary>
     public static int CompareVersions(string a, string b)
     {
@@ -562,7 +563,16 @@ public static class AppUpdater
         if (!hasPre1 && !hasPre2) return 0;
         if (!hasPre1 && hasPre2) return 1;  // kararlı sürüm > ön sürüm
         if (hasPre1 && !hasPre2) return -1;
-        return string.Compare(pre1, pre2, StringComparison.OrdinalIgnoreCase);
+        string[] ids1 = pre1.Split('.');
+        string[] ids2 = pre2.Split('.');
+        for (int i = 0; i < ids1.Length && i < ids2.Length; i++)
+        {
+            bool num1 = int.TryParse(ids1[i], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int n1);
+            bool num2 = int.TryParse(ids2[i], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int n2);
+            int c = num1 && num2 ? n1.CompareTo(n2) : string.Compare(ids1[i], ids2[i], StringComparison.OrdinalIgnoreCase);
+            if (c != 0) return c;
+        }
+        return ids1.Length.CompareTo(ids2.Length);
     }
 
     static void ParseSemVer(string v, out int major, out int minor, out int patch, out string pre)

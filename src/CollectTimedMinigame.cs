@@ -123,6 +123,7 @@ public class CollectTimedMinigame : NetworkBehaviour, IMinigame
             Ended = false;
             Playing = false;
             InCountdown = false;
+            DisplayPhase = 0;
         }
         Debug.Log("CollectTimedMinigame.Init map=" + _mapId + " hedef şeker=" + ActiveCandyCount + " oyuncu=" + _players.Count);
     }

@@ -329,6 +329,8 @@ public class GameAudio : MonoBehaviour
         var src = _activeMusic;
         if (src == null || !src.isPlaying)
         {
+            // One yield first, so FadeOutMenu has stored this routine before it clears _fadeCo.
+            yield return null;
             _fadeCo = null;
             yield break;
         }
@@ -377,14 +379,14 @@ public class GameAudio : MonoBehaviour
 
         var handle = Addressables.LoadAssetAsync<AudioClip>(key);
         var clip = await handle.Task;
-        if (handle.Status == AsyncOperationStatus.Succeeded && clip != null)
+        if (handle.Status == AsyncOperationStatus.Succeeded && clip != null && !_cache.ContainsKey(key))
         {
             _cache[key] = clip;
         }
         else if (handle.IsValid())
         {
-            // Failed loads are released. Successful handles stay held while the clip is in the
-            // cache.
+            // Failed loads, and a second load of a key already cached, are released. The handle
+            // behind the cached clip stays held.
             Addressables.Release(handle);
         }
     }

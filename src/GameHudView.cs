@@ -140,8 +140,8 @@ public class GameHudView : MonoBehaviour
     private readonly HashSet<string> _missingShots = new HashSet<string>();
     private readonly List<SeriesListRow> _seriesRows = new List<SeriesListRow>();
     private AudioClip _baslaClip;
-    private AsyncOperationHandle<Sprite> _shotHandle;
-    private bool _hasShotHandle;
+    private readonly List<AsyncOperationHandle> _shotHandles = new List<AsyncOperationHandle>();
+    private AudioClip _fallbackBeep;
     private Sprite _runtimeShot;
     private Texture _defaultShotCache;
     private bool _defaultShotChecked;
@@ -180,6 +180,8 @@ public class GameHudView : MonoBehaviour
             Destroy(_generatedDefaultShot);
             _generatedDefaultShot = null;
         }
+        if (_fallbackBeep != null) Destroy(_fallbackBeep);
+        ReleaseIntroShot();
     }
 
     private bool _uiHidden;
@@ -1902,9 +1904,8 @@ public class GameHudView : MonoBehaviour
             if (sp != null && sh.Status == AsyncOperationStatus.Succeeded && sp.texture != null)
             {
                 // The Sprite handle is kept because the returned texture belongs to the loaded
-                // sprite. Each success overwrites the stored handle.
-                _shotHandle = sh;
-                _hasShotHandle = true;
+                // sprite. Every kept handle is released at destroy.
+                _shotHandles.Add(sh);
                 return sp.texture;
             }
         }
@@ -1919,10 +1920,12 @@ public class GameHudView : MonoBehaviour
         {
             th = Addressables.LoadAssetAsync<Texture>(key);
             var tex = await th.Task;
-            if (th.IsValid()) Addressables.Release(th);
-
             if (tex != null && th.Status == AsyncOperationStatus.Succeeded)
+            {
+                // Kept like the Sprite handle, as the cached texture is the loaded asset itself.
+                _shotHandles.Add(th);
                 return tex;
+            }
         }
         catch (System.Exception) { /* no texture for this key */ }
 
@@ -1946,11 +1949,9 @@ public class GameHudView : MonoBehaviour
             Destroy(_runtimeShot);
             _runtimeShot = null;
         }
-        if (_hasShotHandle && _shotHandle.IsValid())
-        {
-            Addressables.Release(_shotHandle);
-            _hasShotHandle = false;
-        }
+        foreach (var handle in _shotHandles)
+            if (handle.IsValid()) Addressables.Release(handle);
+        _shotHandles.Clear();
         if (introShot != null) introShot.texture = null;
     }
 
@@ -1986,11 +1987,16 @@ public class GameHudView : MonoBehaviour
 
     private void PlayFallbackBeep()
     {
+        if (_fallbackBeep != null)
+        {
+            introAudio.PlayOneShot(_fallbackBeep);
+            return;
+        }
         // 0.35 seconds at 44100 Hz gives 15435 mono samples.
         int sampleRate = 44100;
         int samples = (int)(sampleRate * 0.35f);
-        // A new clip is created on every call. It is used only when neither GameAudio nor the
-        // Addressables clip played anything.
+        // The clip is made on the first call and kept for later ones. It is used only when neither
+        // GameAudio nor the Addressables clip played anything.
         var clip = AudioClip.Create("basla-fallback", samples, 1, sampleRate, false);
         float[] data = new float[samples];
         for (int i = 0; i < samples; i++)
@@ -2006,6 +2012,7 @@ public class GameHudView : MonoBehaviour
             data[i] = e * 0.35f * Mathf.Sin(2f * Mathf.PI * freq * t);
         }
         clip.SetData(data, 0);
+        _fallbackBeep = clip;
         introAudio.PlayOneShot(clip);
     }
 

@@ -2665,8 +2665,8 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
             // transform is only a fallback.
             if (resumeNO.TryGetBehaviour<NetworkTRSP>(out NetworkTRSP trsp))
             {
-                pos = trsp.transform.position;
-                rot = trsp.transform.rotation;
+                pos = trsp.Data.Position;
+                rot = trsp.Data.Rotation;
             }
             PlayerRef owner = resumeNO.InputAuthority;
             NetworkObject newNO = runner.Spawn(resumeNO, pos, rot, owner,

@@ -527,10 +527,11 @@ public class PlayerMinigame : NetworkBehaviour
     {
         if (_cc == null) return;
 
-        // A ground or coyote jump sets AirJumps to 1, so after it exactly one flip jump is left.
+        // A ground or coyote jump sets AirJumps to 1, so after it exactly one flip jump is left. A
+        // coyote jump happens off the ground, so the grounded check is skipped.
         if (_cc.Grounded || Coyote > 0)
         {
-            _cc.Jump(false);
+            _cc.Jump(true);
             Coyote = 0;
             AirJumps = 1;
             JumpCount++;

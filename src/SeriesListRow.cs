@@ -106,6 +106,7 @@ public class SeriesListRow : MonoBehaviour
             ? Instantiate(nameLabel.gameObject, transform)
             : new GameObject("Status", typeof(RectTransform), typeof(CanvasRenderer), typeof(TextMeshProUGUI));
         statusObject.name = "Status";
+        statusObject.transform.SetParent(transform, false);
 
         statusLabel = statusObject.GetComponent<TMP_Text>();
         if (statusLabel != null)

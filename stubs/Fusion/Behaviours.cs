@@ -69,7 +69,17 @@ namespace Fusion
         public T Read<T>(PropertyReader<T> reader) => default;
     }
 
-    public class NetworkTRSP : NetworkBehaviour { }
+    public struct NetworkTRSPData
+    {
+        public Vector3 Position;
+        public Quaternion Rotation;
+    }
+
+    public class NetworkTRSP : NetworkBehaviour
+    {
+        /// <summary>The networked position and rotation: with no state buffer here, the transform's own.</summary>
+        public NetworkTRSPData Data => new NetworkTRSPData { Position = transform.position, Rotation = transform.rotation };
+    }
 
     public sealed class NetworkObject : MonoBehaviour
     {

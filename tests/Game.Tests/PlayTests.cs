@@ -27,8 +27,11 @@ namespace Game.Tests
         public void J14_PlaySeries_CandiesRanksBetweenTableNextStagesAndTotals()
         {
             using var game = new TestGame();
+            var shot = new Texture2D(16, 9, TextureFormat.RGBA32, false);
+            UnityEngine.AddressableAssets.Addressables.Add("sshot/park-1", shot);
             game.StartSeries("oyuncu", "oyuncu123", "Ayse");
             game.WaitFor("introCountLabel: 4");
+            Assert.Same(shot, Object.FindFirstObjectByType<GameHudView>().introShot.texture);
             string round = game.WaitFor("timeLabel:");
             Assert.Contains("scorePlayerLabels[1]: Ayse", round);
             Assert.Contains("last basla", game.Run("scene"));
@@ -66,6 +69,8 @@ namespace Game.Tests
             game.StartSeries("oyuncu", "oyuncu123", "Ayse");
             Assert.True(game.Until(() => Object.FindFirstObjectByType<ParkurYarisi>() != null, 200f));
             game.WaitFor("timeLabel:", 10f);
+            var race = Object.FindFirstObjectByType<CollectTimedMinigame>();
+            Assert.True(game.Until(() => race.RemainingSeconds < race.DurationSeconds, 2f));
             PlayerMinigame me = game.Player(1);
             game.Run("key W down");
             Assert.True(game.Until(() => me.ParkurGatesPassed == 1, 5f));
@@ -115,6 +120,14 @@ namespace Game.Tests
             Assert.Equal(2, me.JumpCount);
             Assert.True(game.Until(() => me.GetComponent<Fusion.NetworkCharacterController>().Grounded, 3f));
             Assert.Equal(1f, me.transform.position.y, 2);
+
+            // Off a ledge: a jump within the coyote ticks still lifts the player.
+            game.Teleport(me, me.transform.position + new Vector3(0f, 2f, 0f));
+            game.Wait(0.03f);
+            game.Run("press Space");
+            game.Wait(0.1f);
+            Assert.Equal(3, me.JumpCount);
+            Assert.True(me.transform.position.y > 3.3f);
         }
 
         [Fact]

@@ -102,6 +102,7 @@ namespace Game.Tests
         public void AppUpdater_Versions_LatestFull_AndDeltaChain()
         {
             Assert.True(AppUpdater.CompareVersions("1.0.0-alpha.45", "1.0.0-alpha.44") > 0);
+            Assert.True(AppUpdater.CompareVersions("1.0.0-alpha.10", "1.0.0-alpha.9") > 0);
             Assert.True(AppUpdater.CompareVersions("1.0.0", "1.0.0-rc1") > 0);
             Assert.Equal(0, AppUpdater.CompareVersions("v1.2.0+build7", "1.2.0"));
             Assert.True(AppUpdater.CompareVersions("1.10.0", "1.9.9") > 0);
