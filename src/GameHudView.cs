@@ -284,7 +284,7 @@ public class GameHudView : MonoBehaviour
         for (int i = 0; i < canvases.Length; i++)
         {
             if (canvases[i] != null)
-                canvases[i]!.enabled = !_uiHidden;
+                canvases[i].enabled = !_uiHidden;
         }
     }
 

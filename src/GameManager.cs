@@ -813,7 +813,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
         int occ = LobbySpawned ? _lobby.OccupiedCount() : 0;
         bool hasAdmin = _watching || (LobbySpawned && _lobby.HasAdmin);
         bool started = _phase == FlowPhase.Playing || _phase == FlowPhase.Finished
-            || (LobbySpawned && (bool)_lobby.Started);
+            || (LobbySpawned && _lobby.Started);
         string region = "";
         if (_runner.SessionInfo.IsValid)
             region = _runner.SessionInfo.Region ?? "";
@@ -2554,7 +2554,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
         string authToken = "";
         AuthConnectToken.TryParse(token, out isAdmin, out authToken);
         bool locked = _phase == FlowPhase.Playing || _phase == FlowPhase.Finished
-            || (LobbySpawned && (bool)_lobby.Started);
+            || (LobbySpawned && _lobby.Started);
         // Before the lobby object is spawned, the session's player count is used as the occupancy
         // figure.
         int occupied = LobbySpawned ? _lobby.OccupiedCount() : runner.SessionInfo.PlayerCount;
@@ -3415,7 +3415,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
 
     private bool BetweenActive
     {
-        get { return LobbySpawned && (bool)_lobby.BetweenOn; }
+        get { return LobbySpawned && _lobby.BetweenOn; }
     }
 
     /// <summary>

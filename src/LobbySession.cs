@@ -181,7 +181,7 @@ public class LobbySession : NetworkBehaviour
         get
         {
             // Reads as false whenever the leaderboard is off, not only when the timer has run out.
-            if (!(bool)BetweenOn || Runner == null) { return false; }
+            if (!BetweenOn || Runner == null) { return false; }
             return BetweenTimer.Expired(Runner);
         }
     }
@@ -191,7 +191,7 @@ public class LobbySession : NetworkBehaviour
     {
         get
         {
-            if (!(bool)BetweenOn || Runner == null) { return 0; }
+            if (!BetweenOn || Runner == null) { return 0; }
             float? rem = BetweenTimer.RemainingTime(Runner);
             if (rem == null) { return 0; }
             // Rounds up so the display reaches 0 only when the timer does, e.g. 2.3 seconds left
@@ -205,7 +205,7 @@ public class LobbySession : NetworkBehaviour
     {
         get
         {
-            if (!(bool)StageIntroOn || Runner == null) { return false; }
+            if (!StageIntroOn || Runner == null) { return false; }
             return StageIntroTimer.Expired(Runner);
         }
     }
@@ -214,7 +214,7 @@ public class LobbySession : NetworkBehaviour
     {
         get
         {
-            if (!(bool)StageIntroOn || Runner == null) { return 0; }
+            if (!StageIntroOn || Runner == null) { return 0; }
             float? rem = StageIntroTimer.RemainingTime(Runner);
             // A countdown that has expired or has no timer shows 0 rather than 1, so the display
             // never shows a digit once the intro is over.
@@ -233,7 +233,7 @@ public class LobbySession : NetworkBehaviour
     {
         get
         {
-            if (!(bool)StageIntroOn || Runner == null) { return 0f; }
+            if (!StageIntroOn || Runner == null) { return 0f; }
             float? rem = StageIntroTimer.RemainingTime(Runner);
             float left = rem.HasValue ? rem.Value : 0f;
             // Gives the elapsed time, e.g. with 3.4 seconds remaining it returns 1.6. A missing
@@ -370,8 +370,8 @@ public class LobbySession : NetworkBehaviour
         // Joining resets every existing player's ready flag, so AllReady has to be confirmed again
         // with the new roster.
         ClearAllReady();
-        Occupied.Set(slot, (NetworkBool)true);
-        Ready.Set(slot, (NetworkBool)false);
+        Occupied.Set(slot, true);
+        Ready.Set(slot, false);
         PlayerIds.Set(slot, player.RawEncoded);
         Names.Set(slot, "");
     }
@@ -385,8 +385,8 @@ public class LobbySession : NetworkBehaviour
         ClearAdminIf(player);
         int idx = IndexOf(player);
         if (idx < 0) { return; }
-        Occupied.Set(idx, (NetworkBool)false);
-        Ready.Set(idx, (NetworkBool)false);
+        Occupied.Set(idx, false);
+        Ready.Set(idx, false);
         PlayerIds.Set(idx, 0);
         Names.Set(idx, "");
         // Compacting comes before the ready reset, so ClearAllReady sees the final slot layout.
@@ -506,8 +506,8 @@ public class LobbySession : NetworkBehaviour
     {
         int idx = IndexOf(player);
         if (idx < 0) { return; }
-        Occupied.Set(idx, (NetworkBool)false);
-        Ready.Set(idx, (NetworkBool)false);
+        Occupied.Set(idx, false);
+        Ready.Set(idx, false);
         PlayerIds.Set(idx, 0);
         Names.Set(idx, "");
         Compact();
@@ -528,7 +528,7 @@ public class LobbySession : NetworkBehaviour
         {
             if (Occupied[i])
             {
-                Ready.Set(i, (NetworkBool)false);
+                Ready.Set(i, false);
             }
         }
     }
@@ -551,8 +551,8 @@ public class LobbySession : NetworkBehaviour
                     Ready.Set(write, Ready[read]);
                     PlayerIds.Set(write, PlayerIds[read]);
                     Names.Set(write, Names[read]);
-                    Occupied.Set(read, (NetworkBool)false);
-                    Ready.Set(read, (NetworkBool)false);
+                    Occupied.Set(read, false);
+                    Ready.Set(read, false);
                     PlayerIds.Set(read, 0);
                     Names.Set(read, "");
                 }
