@@ -35,10 +35,10 @@ public class CollectTimedMinigame : NetworkBehaviour, IMinigame
     [Networked] public int DisplaySeconds { get; set; }
     [Networked] public int DisplayPhase { get; set; }
     [Networked] public int ResultCount { get; set; }
-    [Networked, Capacity(4)] public NetworkArray<int> ResultRank => default;
-    [Networked, Capacity(4)] public NetworkArray<int> ResultPoints => default;
-    [Networked, Capacity(4)] public NetworkArray<int> ResultRaw => default;
-    [Networked, Capacity(4)] public NetworkArray<int> ResultPlayerIndex => default;
+    [Networked, Capacity(LobbySession.SlotCount)] public NetworkArray<int> ResultRank => default;
+    [Networked, Capacity(LobbySession.SlotCount)] public NetworkArray<int> ResultPoints => default;
+    [Networked, Capacity(LobbySession.SlotCount)] public NetworkArray<int> ResultRaw => default;
+    [Networked, Capacity(LobbySession.SlotCount)] public NetworkArray<int> ResultPlayerIndex => default;
 
     public bool IsParkurRace => _parkur != null && _parkur.IsConfigured;
 
@@ -250,7 +250,7 @@ public class CollectTimedMinigame : NetworkBehaviour, IMinigame
     {
         if (!HasStateAuthority || results == null) return;
 
-        int count = Mathf.Min(results.Length, 4);
+        int count = Mathf.Min(results.Length, LobbySession.SlotCount);
         var order = new int[count];
         for (int i = 0; i < count; i++)
             order[i] = i;

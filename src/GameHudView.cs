@@ -154,8 +154,8 @@ public class GameHudView : MonoBehaviour
     private static readonly Color MicMutedBgColor = new Color(0.85f, 0.32f, 0.32f, 1f);
     private static readonly Color MicLiveBgColor = new Color(0.25f, 0.85f, 0.45f, 1f);
     private static readonly Color MicPttIdleBgColor = new Color(0.45f, 0.62f, 0.85f, 1f);
-    private readonly string[] _lobbySlotNames = new string[4];
-    private readonly string[] _scoreRowNames = new string[4];
+    private readonly string[] _lobbySlotNames = new string[LobbySession.SlotCount];
+    private readonly string[] _scoreRowNames = new string[LobbySession.SlotCount];
     private string _profileUser = "";
     private string _profileEmail = "";
     private bool _profileAdmin;

@@ -767,9 +767,9 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
                     + (_isAdmin && room.HasAdmin ? " [yayında]" : "");
                 // A listed room is joinable only if it is public, its series loaded, it has not
                 // started and fewer than 4 players are in it.
-                bool joinable = room.IsPublic && !s.LoadError && !room.Started && room.Players < 4;
+                bool joinable = room.IsPublic && !s.LoadError && !room.Started && room.Players < LobbySession.SlotCount;
                 string lockInfo = room.Started ? "Oyun devam ediyor"
-                    : (room.Players >= 4 ? "Dolu" : "");
+                    : (room.Players >= LobbySession.SlotCount ? "Dolu" : "");
                 bool canAdminJoinRoom = _isAdmin && !s.LoadError;
                 _hud.AddSeriesRow(room.SessionName, rowLabel,
                     joinable ? OnJoinLiveRoomClicked : (System.Action<string>)null, joinable,
@@ -1004,7 +1004,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
                 _hud.SetMenuStatus("Oyun devam ediyor");
                 return;
             }
-            if (room.Players >= 4)
+            if (room.Players >= LobbySession.SlotCount)
             {
                 _hud.SetMenuStatus("Lobi dolu (4/4)");
                 return;
@@ -1952,7 +1952,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
     /// </summary>
     private Fusion.SceneRef ResolveStageScene()
     {
-        int buildIndex = BuildIndexOf("Oyun");
+        int buildIndex = BuildIndexOf(GameModes.PlayScene);
         if (buildIndex >= 0)
         {
             Debug.Log("GameManager: sahne yükleniyor 'Oyun' index=" + buildIndex);
@@ -2097,7 +2097,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
         if (ct != null && ct.Object != null && ct.Object.IsValid && ct.DisplayPhase == 2)
         {
             _hud.ShowResults(_watching, "Yayın");
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < LobbySession.SlotCount; i++)
             {
                 if (i < ct.ResultCount)
                 {
@@ -2138,7 +2138,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
         {
             if (LocalIsAdmin())
             {
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < LobbySession.SlotCount; i++)
                     _hud.SetLobbySlot(i, "—", false, false);
             }
             else
@@ -2149,13 +2149,13 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
                 _hud.SetLobbySlot(0, me0, true, true);
                 _hud.SetReadyButtonLabel(0, "Bekleyiniz");
                 _hud.SetReadyButtonInteractable(0, false);
-                for (int i = 1; i < 4; i++)
+                for (int i = 1; i < LobbySession.SlotCount; i++)
                     _hud.SetLobbySlot(i, "—", false, false);
             }
         }
         else
         {
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < LobbySession.SlotCount; i++)
         {
             LobbyPlayerState st = _lobby.GetPlayer(i);
             if (!st.Occupied)
@@ -2212,7 +2212,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
     private int LocalLobbySlot(PlayerRef me, bool lobbyLive)
     {
         if (!lobbyLive || me == PlayerRef.None) return -1;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < LobbySession.SlotCount; i++)
         {
             LobbyPlayerState st = _lobby.GetPlayer(i);
             if (st.Occupied && st.Player == me) return i;
@@ -2568,7 +2568,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
             request.Accept();
             return;
         }
-        if (locked || occupied >= 4)
+        if (locked || occupied >= LobbySession.SlotCount)
         {
             request.Refuse();
             return;
@@ -2723,7 +2723,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
             host = _runner.LocalPlayer;
         if (LobbySpawned && host != PlayerRef.None)
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < LobbySession.SlotCount; i++)
             {
                 LobbyPlayerState st = _lobby.GetPlayer(i);
                 if (!st.Occupied) continue;
@@ -3364,9 +3364,9 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
     {
         if (_baslaPlayed || _hud == null || !LobbySpawned) return;
         if (_baslaSesErkenSn <= 0f) return;
-        float en = _baslaSesErkenSn;
-        if (en > 5f) en = 5f;
-        if (_lobby.IntroElapsed >= 5f - en)
+        float lead = _baslaSesErkenSn;
+        if (lead > LobbySession.IntroSeconds) lead = LobbySession.IntroSeconds;
+        if (_lobby.IntroElapsed >= LobbySession.IntroSeconds - lead)
         {
             _hud.PlayBasla();
             _baslaPlayed = true;
@@ -3463,18 +3463,18 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
     private void PublishBetweenResults()
     {
         if (!LobbySpawned || !_lobby.HasStateAuthority) return;
-        int[] ids = new int[4];
-        int[] ranks = new int[4];
-        int[] raws = new int[4];
-        int[] pts = new int[4];
-        int[] tots = new int[4];
-        string[] names = new string[4];
+        int[] ids = new int[LobbySession.SlotCount];
+        int[] ranks = new int[LobbySession.SlotCount];
+        int[] raws = new int[LobbySession.SlotCount];
+        int[] pts = new int[LobbySession.SlotCount];
+        int[] tots = new int[LobbySession.SlotCount];
+        string[] names = new string[LobbySession.SlotCount];
         int count = 0;
         if (_minigame != null && _results != null)
         {
             List<MinigameRawScore> scores = FilterPlayerScores(_minigame.GetScore());
             count = scores.Count;
-            if (count > 4) count = 4;
+            if (count > LobbySession.SlotCount) count = LobbySession.SlotCount;
             for (int i = 0; i < count; i++)
             {
                 PlayerRef p = scores[i].Player;
@@ -3510,7 +3510,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
         {
             foreach (var kv in _spawned)
             {
-                if (count >= 4) break;
+                if (count >= LobbySession.SlotCount) break;
                 PlayerRef p = kv.Key;
                 ids[count] = p.PlayerId;
                 names[count] = NameOf(p);
@@ -3533,7 +3533,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
         if (_lobby == null) _lobby = FindFirstObjectByType<LobbySession>();
         if (LobbySpawned)
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < LobbySession.SlotCount; i++)
             {
                 LobbyPlayerState st = _lobby.GetPlayer(i);
                 if (!st.Occupied) continue;
@@ -3607,7 +3607,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
         if (_hud == null) return;
         int count = LobbySpawned ? _lobby.BetweenCount : 0;
         if (count < 0) count = 0;
-        if (count > 4) count = 4;
+        if (count > LobbySession.SlotCount) count = LobbySession.SlotCount;
         for (int i = 0; i < count; i++)
         {
             _hud.SetResultRow(i,
