@@ -23,11 +23,11 @@ public class BroadcastCamera : MonoBehaviour
         var loader = FindFirstObjectByType<MapLoader>();
         if (loader != null && loader.LoadedRoot != null)
         {
-            var root = FindInRoot(loader.LoadedRoot);
-            if (root != null)
+            var marker = FindInRoot(loader.LoadedRoot);
+            if (marker != null)
             {
-                root.gameObject.SetActive(true);
-                return root;
+                marker.gameObject.SetActive(true);
+                return marker;
             }
         }
 

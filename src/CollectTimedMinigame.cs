@@ -519,12 +519,12 @@ public sealed class ParkurYarisi : MonoBehaviour
     // Parkur ekseni boyunca metre; bir sonraki kapının hemen önüyle sınırlı.
     public int ProgressMetres(int gatesPassed, Vector3 position)
     {
-        int neh = Mathf.FloorToInt(transform.InverseTransformPoint(position).z);
+        int metres = Mathf.FloorToInt(transform.InverseTransformPoint(position).z);
         // The cap is one metre short of the next gate, so distance alone never reaches a gate's
         // value. For a gate at 25.3 the cap is 25. The clamp keeps the gate index in range, and
         // this needs GateCount of at least 1.
         int cap = Mathf.CeilToInt(_gates[Mathf.Clamp(gatesPassed, 0, GateCount - 1)].distance) - 1;
-        return Mathf.Clamp(neh, 0, cap);
+        return Mathf.Clamp(metres, 0, cap);
     }
 
     public Pose RecoveryPose(int gatesPassed, int lane, int slot)

@@ -34,9 +34,9 @@ public class GameAudio : MonoBehaviour
 
         if (parent != null)
         {
-            var child = parent.gameObject.AddComponent<GameAudio>();
-            Instance = child;
-            return child;
+            var created = parent.gameObject.AddComponent<GameAudio>();
+            Instance = created;
+            return created;
         }
 
         return null;

@@ -86,7 +86,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
     private bool _isAdmin;
     private bool _canRoomCode;
     private bool _watching;
-    private string _watchRegion = "";
+    private string _liveRegion = "";
     private bool _watchHudDefaultApplied;
     private int _watchSlot;
     private string _pendingMenuStatus = "";
@@ -173,7 +173,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
 
     private void OnEnable()
     {
-        EnableMoveAction();
+        EnableInputActions();
     }
 
     private void OnDisable()
@@ -183,7 +183,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
         if (_moveAction != null && _moveAction.action != null) _moveAction.action.Disable();
     }
 
-    private void EnableMoveAction()
+    private void EnableInputActions()
     {
         if (_moveAction != null && _moveAction.action != null) _moveAction.action.Enable();
         if (_jumpAction != null && _jumpAction.action != null) _jumpAction.action.Enable();
@@ -1112,13 +1112,13 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
             ? (string.IsNullOrEmpty(_roomCode) ? seriesId : (seriesId + "-" + _roomCode))
             : sessionName;
         _livePingAt = 0f;
-        _watchRegion = regionOverride ?? "";
-        if (string.IsNullOrEmpty(_watchRegion))
+        _liveRegion = regionOverride ?? "";
+        if (string.IsNullOrEmpty(_liveRegion))
         {
             for (int i = 0; i < _seriesList.Count; i++)
             {
                 if (_seriesList[i].Id == seriesId)
-                    _watchRegion = _seriesList[i].LiveRegion ?? "";
+                    _liveRegion = _seriesList[i].LiveRegion ?? "";
             }
         }
         JoinSeries(seriesId);
@@ -1427,7 +1427,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
                 await ShutdownRunner();
                 if (this == null || _returning) return (pubResult, publicHost);
                 _playerHost = true;
-                _watchRegion = "";
+                _liveRegion = "";
                 _sessionName = _seriesId + "-" + NewRoomCode();
                 pubResult = await StartRunner(GameMode.Host);
                 return (pubResult, true);
@@ -1456,7 +1456,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
         if (this == null || _returning) return (result, asHost);
         // The stored live region only applies to joining an existing session. A new host falls
         // back to the default region.
-        if (tryClient) _watchRegion = "";
+        if (tryClient) _liveRegion = "";
         asHost = tryClient;
         result = await StartRunner(asHost ? GameMode.Host : GameMode.Client);
         return (result, asHost);
@@ -1492,7 +1492,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
             scene = _runnerHost.AddComponent<NetworkSceneManagerDefault>();
         // Both peers must use the same fixed region to meet in one session. Without a known live
         // region everyone falls back to "eu".
-        string region = !string.IsNullOrEmpty(_watchRegion) ? _watchRegion : "eu";
+        string region = !string.IsNullOrEmpty(_liveRegion) ? _liveRegion : "eu";
         FusionAppSettings custom = new FusionAppSettings();
         PhotonAppSettings.Global.AppSettings.CopyTo(custom);
         custom.FixedRegion = region;
@@ -1848,7 +1848,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
         }
         _pendingMenuStatus = "";
         if (GameAudio.Instance != null) GameAudio.Instance.PlayMenu();
-        EnableMoveAction();
+        EnableInputActions();
         if (!_contentReady)
         {
             StartContentUpdate();
@@ -1933,7 +1933,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
         _playerHost = false;
         _hostMigrating = false;
         _watching = false;
-        _watchRegion = "";
+        _liveRegion = "";
         _findingRoom = false;
         _watchHudDefaultApplied = false;
         _watchSlot = 0;
@@ -2370,7 +2370,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
     /// </summary>
     void INetworkRunnerCallbacks.OnInput(NetworkRunner runner, NetworkInput input)
     {
-        EnableMoveAction();
+        EnableInputActions();
         Vector2 raw = ReadMove();
         if (raw.sqrMagnitude > 1f) raw.Normalize();
         MinigameInputData data = new MinigameInputData
@@ -2451,12 +2451,12 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
     /// </summary>
     private async void VerifyAdminJoin(PlayerRef player, string authToken)
     {
-        AuthResult me = await AuthApi.CheckToken(AuthUrl(), authToken);
+        AuthResult check = await AuthApi.CheckToken(AuthUrl(), authToken);
         if (this == null || _runner == null) return;
-        if (me != null && me.Ok && me.Admin)
+        if (check != null && check.Ok && check.Admin)
         {
-            if (LobbySpawned && !string.IsNullOrEmpty(me.Username))
-                _lobby.SetAdmin(player, me.Username);
+            if (LobbySpawned && !string.IsNullOrEmpty(check.Username))
+                _lobby.SetAdmin(player, check.Username);
             return;
         }
         if (LobbySpawned) _lobby.ClearAdminIf(player);
@@ -3314,7 +3314,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
             return;
         }
         _gameplayStarted = true;
-        EnableMoveAction();
+        EnableInputActions();
         if (_lobby != null && _lobby.Object != null && _lobby.Object.IsValid) _lobby.HostClearIntro();
         if (_hud != null)
         {

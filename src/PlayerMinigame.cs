@@ -345,26 +345,26 @@ public class PlayerMinigame : NetworkBehaviour
         _smoothedSpeed = Mathf.Lerp(_smoothedSpeed, speed, t);
         if (_smoothedSpeed < 0.05f && speed == 0f) _smoothedSpeed = 0f;  // duruşta net sıfırla
 
-        float lerpMoveSpeed = 1f;
+        float animMoveSpeed = 1f;
         if (_smoothedSpeed > 0f)
         {
             // Below walk speed the walk cycle slows down but never drops under half speed; for
             // example 0.425 gives 0.5. Above sprint speed it plays faster, so 6 gives about 1.74.
-            if      (_smoothedSpeed < WalkRefSpeed) lerpMoveSpeed = Mathf.Max(0.5f, _smoothedSpeed / WalkRefSpeed);
-            else if (_smoothedSpeed > SprintRefSpeed) lerpMoveSpeed = _smoothedSpeed / SprintRefSpeed;
+            if      (_smoothedSpeed < WalkRefSpeed) animMoveSpeed = Mathf.Max(0.5f, _smoothedSpeed / WalkRefSpeed);
+            else if (_smoothedSpeed > SprintRefSpeed) animMoveSpeed = _smoothedSpeed / SprintRefSpeed;
         }
 
         // Havada kısa süre (0.12 sn) ve dikey hız küçükken hâlâ yerde say; zıplama kilidi ve flip sırasında sayma.
-        bool jumpLock = grounded && !flipNow && Time.time >= _jumpAnimLockUntil;
-        if (jumpLock) _airTime = 0f; else _airTime += Time.deltaTime;
+        bool firmlyGrounded = grounded && !flipNow && Time.time >= _jumpAnimLockUntil;
+        if (firmlyGrounded) _airTime = 0f; else _airTime += Time.deltaTime;
         // Short air time with small vertical speed, such as stepping off a small ledge, still
         // counts as grounded so the jump pose does not flicker.
-        bool useAirJump = jumpLock || (_airTime < 0.12f && Time.time >= _jumpAnimLockUntil && !flipNow && velY <= 1f && velY >= -3f);
-        if (useAirJump) _anim.ResetTrigger("Jump");
+        bool showGrounded = firmlyGrounded || (_airTime < 0.12f && Time.time >= _jumpAnimLockUntil && !flipNow && velY <= 1f && velY >= -3f);
+        if (showGrounded) _anim.ResetTrigger("Jump");
 
         _anim.SetFloat("Speed", _smoothedSpeed);
-        _anim.SetFloat("MoveSpeed", lerpMoveSpeed);
-        _anim.SetBool("Grounded", useAirJump);
+        _anim.SetFloat("MoveSpeed", animMoveSpeed);
+        _anim.SetBool("Grounded", showGrounded);
     }
 
     private void TickFlipVisual(bool hasBuffers, NetworkBehaviourBuffer from, NetworkBehaviourBuffer to, float alpha)
@@ -379,7 +379,7 @@ public class PlayerMinigame : NetworkBehaviour
 
         bool flipActive;
         int flipTick;
-        float runnerTickState;
+        float renderTick;
         if (hasBuffers)
         {
             NetworkBool flipFrom = from.Read(_flipOnReader);
@@ -387,13 +387,13 @@ public class PlayerMinigame : NetworkBehaviour
             if (!flipFrom && !flipTo) { _visual.localRotation = Quaternion.identity; return; }
             flipActive = true;
             flipTick = flipTo ? to.Read(_flipTickReader) : from.Read(_flipTickReader);
-            runnerTickState = Mathf.Lerp((int)from.Tick, (int)to.Tick, alpha);
+            renderTick = Mathf.Lerp((int)from.Tick, (int)to.Tick, alpha);
         }
         else
         {
             flipActive = FlipOn;
             flipTick = FlipTick;
-            runnerTickState = (int)Runner.Tick + Runner.LocalAlpha;
+            renderTick = (int)Runner.Tick + Runner.LocalAlpha;
         }
 
         if (!flipActive)
@@ -405,7 +405,7 @@ public class PlayerMinigame : NetworkBehaviour
         // FlipTick is stored in ticks, so the difference is scaled by the tick length; with a 60
         // Hz tick, 10 ticks after the flip give about 0.17 s, t of about 0.40 and a rotation of
         // about 143 degrees.
-        float elapsed = (runnerTickState - flipTick) * Runner.DeltaTime;
+        float elapsed = (renderTick - flipTick) * Runner.DeltaTime;
         float t = elapsed / FlipSeconds;
         // Outside the 0..1 window the model is put back upright, so a late or stale FlipOn never
         // leaves it rotated.
