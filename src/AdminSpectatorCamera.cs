@@ -346,11 +346,9 @@ public class AdminSpectatorCamera : MonoBehaviour
                 }
             }
 
-            bool scrollOk = !IsPointerOverUi();
-            if (scrollOk)
+            if (!IsPointerOverUi())
             {
-                var scroll = mouse.scroll.ReadValue();
-                float scrollY = scroll.y;
+                float scrollY = mouse.scroll.ReadValue().y;
                 if (Mathf.Abs(scrollY) > 0.01f)
                 {
                     // Large values are treated as wheel notches of 120, so 120 becomes one step;

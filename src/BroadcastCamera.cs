@@ -49,10 +49,7 @@ public class BroadcastCamera : MonoBehaviour
         if (br != null)
             return br.transform;
         // Maps without the component can mark the spot with an object of this name.
-        var named = FindNamed(root.transform, "YayinKamerasi");
-        if (named != null)
-            return named;
-        return null;
+        return FindNamed(root.transform, "YayinKamerasi");
     }
 
     private static Transform FindNamed(Transform root, string name)

@@ -31,8 +31,8 @@ public class CollectTimedMinigame : NetworkBehaviour, IMinigame
     [Networked] private NetworkBool Ended { get; set; }
     [Networked] private int ParkurStartTick { get; set; }
 
-    // 0 = geri sayım, 1 = oyun, 2 = sonuçlar
     [Networked] public int DisplaySeconds { get; set; }
+    // 0 = geri sayım, 1 = oyun, 2 = sonuçlar
     [Networked] public int DisplayPhase { get; set; }
     [Networked] public int ResultCount { get; set; }
     [Networked, Capacity(LobbySession.SlotCount)] public NetworkArray<int> ResultRank => default;

@@ -978,7 +978,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
             BeginJoin(seriesId, false, true, NewRoomCode());
             return;
         }
-        // Oyuncu: yayın da kapalı olsa herkese açık odaya katıl/oluştur
+        // Oyuncu: yayın da kapalı olsa herkese açık yeni oda oluştur
         if (!SeriesAllows(seriesId, true, false) && !SeriesAllows(seriesId, false, true))
         {
             if (_hud != null) _hud.SetMenuStatus("Bu seri şu an kapalı");
@@ -2990,7 +2990,7 @@ public partial class GameManager : MonoBehaviour, INetworkRunnerCallbacks, IPubl
     }
 
     /// <summary>
-    /// The wait is counted in unscaled frames, so it still runs when timeScale is 0.
+    /// The wait is counted in unscaled time, so it still runs when timeScale is 0.
     /// </summary>
     private async System.Threading.Tasks.Task WaitUnscaled(float seconds)
     {

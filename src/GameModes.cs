@@ -21,7 +21,7 @@ public static class GameModes
         return modeId == NesneToplama;
     }
 
-    /// <summary>Bir etap tipinin varsayılan modu. <see cref="Normalize"/> kullanır.</summary>
+    /// <summary>Bir etap tipinin varsayılan modu. <see cref="Normalize"/> tarafından kullanılır.</summary>
     public static string DefaultFor(StageType type)
     {
         if (type == StageType.Sponsor) return Gezme;

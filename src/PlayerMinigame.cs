@@ -498,9 +498,7 @@ public class PlayerMinigame : NetworkBehaviour
         else if (Coyote > 0)
             Coyote--;
 
-        bool wantJump = wantJumpEdge;
-
-        if (wantJump && !inputLocked)
+        if (wantJumpEdge && !inputLocked)
         {
             TryJump();
         }
